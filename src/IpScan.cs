@@ -176,6 +176,12 @@ namespace IpScan
         List<RemoteDevice> _foundDevices = new List<RemoteDevice>();
 
         /// <summary>
+        /// Address that the info, wink and set-IP datagrams are sent to; the broadcast address
+        /// reaches every device within the LAN
+        /// </summary>
+        public IPAddress TargetAddress { get; set; } = IPAddress.Broadcast;
+
+        /// <summary>
         /// Search for 'RemoteDevice' devices within the LAN
         /// </summary>
         public Scanner()
@@ -288,7 +294,7 @@ namespace IpScan
             var message = createInfoRequestDatagram();
 
             // Broadcsta packat!
-            _udpClient.SendAsync(message, message.Length, new IPEndPoint(IPAddress.Broadcast, TARGET_PORT));
+            _udpClient.SendAsync(message, message.Length, new IPEndPoint(TargetAddress, TARGET_PORT));
         }
 
         private void receiveLoop()
@@ -345,14 +351,14 @@ namespace IpScan
         {
             var buffer = createWinkDatagram(device);
 
-            _udpClient.SendAsync(buffer, buffer.Length, new IPEndPoint(IPAddress.Broadcast, TARGET_PORT));
+            _udpClient.SendAsync(buffer, buffer.Length, new IPEndPoint(TargetAddress, TARGET_PORT));
         }
 
         public void SetIpForDevice(RemoteDevice device, IPAddress newIpAddress, byte subnetSuffix, string newLocation, short password)
         {
             var buffer = createSetIp2Datagram(device, newIpAddress, subnetSuffix, newLocation, password);
 
-            _udpClient.SendAsync(buffer, buffer.Length, new IPEndPoint(IPAddress.Broadcast, TARGET_PORT));
+            _udpClient.SendAsync(buffer, buffer.Length, new IPEndPoint(TargetAddress, TARGET_PORT));
         }
 
         private void Dispose(bool itIsSafeToAlsoFreeManagedObjects)
