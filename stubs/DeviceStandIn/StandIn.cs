@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 
 namespace DeviceStandIn
 {
@@ -56,13 +55,13 @@ namespace DeviceStandIn
         const int LOCATION_OFFSET = 46;
         const string ALT_PORT_TEXT = "ALT PORT";
 
-        readonly UdpClient _udpClient;
+        readonly Socket _socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
         public StandIn(IPAddress address, params Device[] devices)
         {
             Devices = devices;
-            _udpClient = new UdpClient(new IPEndPoint(address, 67));
-            new Thread(receiveLoop) { IsBackground = true }.Start();
+            _socket.Bind(new IPEndPoint(address, 67));
+            receiveLoop();
         }
 
         /// <summary>
@@ -70,22 +69,24 @@ namespace DeviceStandIn
         /// </summary>
         public Device[] Devices { get; }
 
-        private void receiveLoop()
+        private async void receiveLoop()
         {
+            // An asynchronous receive is aborted by Dispose, which frees port 67 at once; a blocking
+            // one would keep the socket reading until a datagram came.
+            var buffer = new byte[2048];
             try
             {
                 while (true)
                 {
-                    var sender = new IPEndPoint(IPAddress.Any, 0);
-                    var datagram = _udpClient.Receive(ref sender);
-                    if (datagram.Length >= DATAGRAM_LENGTH)
-                        handle(datagram, sender);
+                    var received = await _socket.ReceiveFromAsync(buffer, new IPEndPoint(IPAddress.Any, 0));
+                    if (received.ReceivedBytes >= DATAGRAM_LENGTH)
+                        handle(buffer, (IPEndPoint)received.RemoteEndPoint);
                 }
             }
             catch (ObjectDisposedException)
             {
             }
-            catch (SocketException)
+            catch (SocketException e) when (e.SocketErrorCode == SocketError.OperationAborted)
             {
             }
         }
@@ -103,7 +104,7 @@ namespace DeviceStandIn
                     var portOffset = LOCATION_OFFSET + ALT_PORT_TEXT.Length;
                     var port = location.StartsWith(ALT_PORT_TEXT) ? datagram[portOffset] << 8 | datagram[portOffset + 1] : 68;
                     foreach (var device in Devices)
-                        _udpClient.Send(createInfoResponse(device), DATAGRAM_LENGTH, new IPEndPoint(sender.Address, port));
+                        _socket.SendTo(createInfoResponse(device), new IPEndPoint(sender.Address, port));
                     break;
                 case 43:
                     foreach (var device in Devices.Where(d => d.IpAddress.Equals(ipAddress) && d.MacAddress.Equals(macAddress)))
@@ -150,7 +151,7 @@ namespace DeviceStandIn
 
         public void Dispose()
         {
-            _udpClient.Dispose();
+            _socket.Dispose();
         }
     }
 }
