@@ -102,7 +102,7 @@ namespace DeviceStandIn
             {
                 case 41:
                     var portOffset = LOCATION_OFFSET + ALT_PORT_TEXT.Length;
-                    var port = location.StartsWith(ALT_PORT_TEXT) ? datagram[portOffset] << 8 | datagram[portOffset + 1] : 68;
+                    var port = location.StartsWith(ALT_PORT_TEXT, StringComparison.Ordinal) ? datagram[portOffset] << 8 | datagram[portOffset + 1] : 68;
                     foreach (var device in Devices)
                         _socket.SendTo(createInfoResponse(device), new IPEndPoint(sender.Address, port));
                     break;
