@@ -19,7 +19,8 @@ namespace IpScan.Example
             if (args.Length < 3)
                 return;
 
-            var device = devices.FirstOrDefault(d => d.MacAddress.Equals(PhysicalAddress.Parse(args[2])));
+            var macAddress = PhysicalAddress.Parse(args[2]);
+            var device = devices.FirstOrDefault(d => d.MacAddress.Equals(macAddress));
             if (device == null)
             {
                 Console.WriteLine($"No listed device has MAC {args[2]}");
