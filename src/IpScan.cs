@@ -174,6 +174,7 @@ namespace IpScan
 
         UdpClient _udpClient;
         List<RemoteDevice> _foundDevices = new List<RemoteDevice>();
+        readonly object _foundDevicesLock = new object();
 
         /// <summary>
         /// Address that the info, wink and set-IP datagrams are sent to; the broadcast address
@@ -302,10 +303,17 @@ namespace IpScan
             Task.Run(async () =>
                 {
                     // The loop exits only when Dispose sets the client to null; a receive pending
-                    // at that point faults the background task rather than returning.
+                    // at that point faults the background task rather than returning. Any other
+                    // socket error ends only that receive, so later scans still get replies.
                     while(_udpClient != null)
                     {
-                        handleResponse(await _udpClient.ReceiveAsync());
+                        try
+                        {
+                            handleResponse(await _udpClient.ReceiveAsync());
+                        }
+                        catch (SocketException e) when (e.SocketErrorCode != SocketError.OperationAborted)
+                        {
+                        }
                     }
                     
                 });
@@ -325,9 +333,13 @@ namespace IpScan
             {
                 var foundDevice = RemoteDevice.FromBuffer(receiveResult.Buffer);
 
-                // Check that device isn't already found
-                if(!_foundDevices.Any(rd => rd.MacAddress.Equals(foundDevice.MacAddress)))
-                    _foundDevices.Add(foundDevice);
+                // Check that device isn't already found; ListDevices clears and copies the list
+                // on another thread
+                lock (_foundDevicesLock)
+                {
+                    if(!_foundDevices.Any(rd => rd.MacAddress.Equals(foundDevice.MacAddress)))
+                        _foundDevices.Add(foundDevice);
+                }
             }
         }
 
@@ -335,7 +347,10 @@ namespace IpScan
         {
             // Clearing first means each call returns only devices that answered this scan's
             // broadcast.
-            _foundDevices.Clear();
+            lock (_foundDevicesLock)
+            {
+                _foundDevices.Clear();
+            }
 
             startScan();
 
@@ -344,7 +359,10 @@ namespace IpScan
             await Task.Delay(MAX_SCAN_DURATION);
 
             // Returns a copy so the caller's list is not altered by later replies or scans.
-            return _foundDevices.ToList();
+            lock (_foundDevicesLock)
+            {
+                return _foundDevices.ToList();
+            }
         }
 
         public void WinkDevice(RemoteDevice device)

@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -58,6 +59,37 @@ namespace IpScan.Tests
             device.Send(reply, reply.Length, scannerEndPoint);
 
             Assert.Equal(PhysicalAddress.Parse("01-00-00-00-00-00"), Assert.Single(await scan).MacAddress);
+        }
+
+        [Fact]
+        public async Task ListDevicesKeepsListingWhileRepliesArriveAsAScanStarts()
+        {
+            using var device = new UdpClient(new IPEndPoint(_loopback, 67));
+            using var scanner = newScanner();
+            // Three scans clear and copy the list while replies from ever new MACs keep coming.
+            var scans = Task.Run(async () =>
+            {
+                for (var i = 0; i < 3; i++)
+                    Assert.DoesNotContain(null, await scanner.ListDevices());
+            });
+            var scannerEndPoint = new IPEndPoint(IPAddress.Any, 0);
+            device.Receive(ref scannerEndPoint);
+            var reply = new byte[78];
+            reply[10] = 42;
+            for (var n = 1; !scans.IsCompleted; n++)
+            {
+                BitConverter.GetBytes(n).CopyTo(reply, 4);
+                device.Send(reply, reply.Length, scannerEndPoint);
+            }
+            await scans;
+
+            // The receive loop still runs: a reply to the next scan is listed. It is sent until the
+            // scan ends, as the first ones may find the scanner's receive buffer full.
+            var scan = scanner.ListDevices();
+            reply[9] = 1;
+            while (!scan.IsCompleted)
+                device.Send(reply, reply.Length, scannerEndPoint);
+            Assert.Contains(await scan, d => d.MacAddress.GetAddressBytes()[5] == 1);
         }
 
         [Fact]
