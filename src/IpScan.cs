@@ -209,16 +209,16 @@ namespace IpScan
             var serviceByte = REQUEST_INFO_SERVICE;
             var subInfoByte = (byte)0;
             var passwordBytes = new Byte[] { 0, 0 };
-            var deviceNameStr = getDeviceNameArray();
-            var locationStr = getLocationArray();
+            var deviceName = getDeviceNameArray();
+            var location = getLocationArray();
 
             ipAddressBytes.CopyTo(datagram, IP_OFFSET);
             macAddressBytes.CopyTo(datagram, MAC_OFFSET);
             datagram[SERVICE_OFFSET] = serviceByte;
             datagram[SUBINFO_OFFSET] = subInfoByte;
             passwordBytes.CopyTo(datagram, PASSWORD_OFFSET);
-            deviceNameStr.CopyTo(datagram, DEVICENAME_OFFSET);
-            locationStr.CopyTo(datagram, LOCATION_OFFSET);
+            deviceName.CopyTo(datagram, DEVICENAME_OFFSET);
+            location.CopyTo(datagram, LOCATION_OFFSET);
 
             return datagram;
         }
@@ -226,14 +226,14 @@ namespace IpScan
         private Byte[] createWinkDatagram(RemoteDevice deviceToWink)
         {
             var datagram = new Byte[78];
-            var deviceNameStr = getDeviceNameArray();
+            var deviceName = getDeviceNameArray();
 
             // The device is picked out by the IP and MAC it reported; the datagram is still
             // broadcast.
             deviceToWink.IpAddress.GetAddressBytes().CopyTo(datagram, IP_OFFSET);
             deviceToWink.MacAddress.GetAddressBytes().CopyTo(datagram, MAC_OFFSET);
             datagram[SERVICE_OFFSET] = REQUEST_WINK_SERVICE;
-            deviceNameStr.CopyTo(datagram, DEVICENAME_OFFSET);
+            deviceName.CopyTo(datagram, DEVICENAME_OFFSET);
 
             return datagram;
         }
