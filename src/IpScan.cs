@@ -206,16 +206,14 @@ namespace IpScan
             var datagram = new Byte[78];
             var ipAddressBytes = new Byte[] { 172, 17, 39, 68 };
             var macAddressBytes = new Byte[] { 216, 158, 243, 247, 230, 78 };
-            var serviceByte = REQUEST_INFO_SERVICE;
-            var subInfoByte = (byte)0;
             var passwordBytes = new Byte[] { 0, 0 };
             var deviceName = getDeviceNameArray();
             var location = getLocationArray();
 
             ipAddressBytes.CopyTo(datagram, IP_OFFSET);
             macAddressBytes.CopyTo(datagram, MAC_OFFSET);
-            datagram[SERVICE_OFFSET] = serviceByte;
-            datagram[SUBINFO_OFFSET] = subInfoByte;
+            datagram[SERVICE_OFFSET] = REQUEST_INFO_SERVICE;
+            datagram[SUBINFO_OFFSET] = 0;
             passwordBytes.CopyTo(datagram, PASSWORD_OFFSET);
             deviceName.CopyTo(datagram, DEVICENAME_OFFSET);
             location.CopyTo(datagram, LOCATION_OFFSET);
