@@ -189,7 +189,7 @@ namespace IpScan
         {
             // Port 0 lets the system choose a free local port; that port is then embedded in the
             // location field of the info request.
-            _udpClient = new UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0));
+            _udpClient = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
 
             
             // Receiving starts at construction, so replies that arrive at any time after that are
@@ -399,7 +399,7 @@ namespace IpScan
             // the garbage collector does not dispose it a second time when the garbage
             // collector will need to reclaim the memory.
             Dispose(itIsSafeToAlsoFreeManagedObjects: true);
-            System.GC.SuppressFinalize(this);
+            GC.SuppressFinalize(this);
         }
     }
 
