@@ -149,12 +149,9 @@ namespace IpScan
 
     public class Scanner : IDisposable
     {
-        // Constants repeated here for easy access
+        // Constants repeated here for easy access; these values and offsets must stay equal to
+        // those in RemoteDevice, which parses the replies built from them.
         const byte REQUEST_INFO_SERVICE = 41;     // Request information from all PDS8121 device within the LAN
-        /// <summary>
-        /// These values and offsets must stay equal to those in RemoteDevice, which parses the
-        /// replies built from them.
-        /// </summary>
         const byte RESPONSE_INFO_SERVICE = 42;    // Device gets information from PDS8121 device
         const byte REQUEST_WINK_SERVICE = 43;     // Request wink services
         const byte REQUEST_SETIP_SERVICE = 50;    // Request service for changing IP
