@@ -87,9 +87,9 @@ namespace IpScan
                 }
                 else
                 {
-                    // Only the one octet that straddles the prefix boundary gets here; onesPart is
-                    // then 1..7, because a full octet and an empty octet are caught by the
-                    // branches above.
+                    // Only the octet where the prefix ends gets here; onesPart is then 0..7. It is 0
+                    // when the suffix is a multiple of 8, as the branch above catches an empty octet
+                    // only when i * 8 exceeds the suffix.
                     var onesPart = cidrSuffix - (i * 8);
                     var shiftCount = 8 - onesPart;
                     // Builds onesPart low bits set, e.g. suffix 20 in octet 2: onesPart 4, 2^4-1 =
